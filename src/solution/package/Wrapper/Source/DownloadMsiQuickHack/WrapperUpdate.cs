@@ -236,7 +236,7 @@ namespace UpdateWrapper
                 {
                     RegistryKey rkSubKey;
                     rkSubKey = Registry.LocalMachine.OpenSubKey(
-                        uninstallKey + "\\" + sSubKeyName, false);
+                        uninstallKey + "\\" + sSubKeyName, true);
                     string sValue = (string)rkSubKey.GetValue("DisplayName");
 
                     // If there is no value at all, then we can not add a 
