@@ -1,23 +1,63 @@
 using System;
+using System.Diagnostics;
 using System.IO;
-using Microsoft.Win32;
 using Xunit;
 
 namespace UpdateWrapper.Tests
 {
-    // A private Windows host for the tests: registry, event log and TMP in one temporary folder.
+    // The stand-in Windows host of stubs/start, in one temporary folder. The fixture makes it with one update
+    // run of the built program (job 1), then points this process's registry, event log, TMP, trust store
+    // and PATH at the same folder.
     public class Host : IDisposable
     {
         public const string SettingsKey = @"SOFTWARE\Gallerel\Driveclient";
+        public const string RunArgs = "/username=alice /apikey=S3cretKey /datacenter=DFW /identity=https://identity.example /apiversion=2";
         public string mDir;
+        public string mStubs;
+        public int mRunExitCode;
 
         public Host()
         {
-            mDir = Path.Combine(Path.GetTempPath(), "wrapper-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(mDir + "/tmp");
+            mStubs = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(mStubs, "stubs")))
+            {
+                mStubs = Path.GetDirectoryName(mStubs);
+            }
+            mStubs = Path.Combine(mStubs, "stubs");
+            mDir = NewDir();
+            mRunExitCode = Start(mDir, RunArgs);
+
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", mDir + "/registry");
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + mDir + "/eventlog");
             Environment.SetEnvironmentVariable("TMP", mDir + "/tmp");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", mDir + "/config");
+            Environment.SetEnvironmentVariable("PATH", mStubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+        }
+
+        public static string NewDir()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "wrapper-tests-" + Guid.NewGuid().ToString("N"))).FullName;
+        }
+
+        // Runs stubs/start on the host folder hostDir; returns the program's exit code.
+        public int Start(string hostDir, string args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(mStubs + "/start", args);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.EnvironmentVariables["HOST_DIR"] = hostDir;
+            info.EnvironmentVariables["WRAPPER_EXE"] = typeof(WrapperUpdate).Assembly.Location;
+            using (Process process = Process.Start(info))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        public string Read(string name)
+        {
+            return File.Exists(mDir + "/" + name) ? File.ReadAllText(mDir + "/" + name) : "";
         }
 
         public void Dispose()
