@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Microsoft.Win32;
 using Xunit;
 
 namespace UpdateWrapper.Tests
@@ -11,10 +12,12 @@ namespace UpdateWrapper.Tests
     public class Host : IDisposable
     {
         public const string SettingsKey = @"SOFTWARE\Gallerel\Driveclient";
-        public const string RunArgs = "/username=alice /apikey=S3cretKey /datacenter=DFW /identity=https://identity.example /apiversion=2";
+        public const string RunArgs = "/f=1 /username=alice /apikey=S3cretKey /datacenter=DFW /identity=https://identity.example /apiversion=2";
         public string mDir;
         public string mStubs;
         public int mRunExitCode;
+        public string mRunLog;
+        public string mRunMsiexec;
 
         public Host()
         {
@@ -25,7 +28,14 @@ namespace UpdateWrapper.Tests
             }
             mStubs = Path.Combine(mStubs, "stubs");
             mDir = NewDir();
+            Directory.CreateDirectory(mDir + "/data");
+            foreach (string filename in new string[] { "bootstrap.json", "log4cxx.xml", "public-key.pem" })
+            {
+                File.WriteAllText(mDir + "/data/" + filename, "old " + filename);
+            }
             mRunExitCode = Start(mDir, RunArgs);
+            mRunLog = File.ReadAllText(Directory.GetFiles(mDir, "tmp\\wrapper*.log")[0]);
+            mRunMsiexec = Read("tmp/msiexec.log");
 
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", mDir + "/registry");
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + mDir + "/eventlog");
@@ -52,6 +62,14 @@ namespace UpdateWrapper.Tests
                 process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return process.ExitCode;
+            }
+        }
+
+        public static void Set(string name, object value)
+        {
+            using (RegistryKey rkSettings = Registry.LocalMachine.CreateSubKey(SettingsKey))
+            {
+                rkSettings.SetValue(name, value);
             }
         }
 

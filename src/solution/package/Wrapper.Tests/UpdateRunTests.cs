@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace UpdateWrapper.Tests
@@ -17,15 +16,14 @@ namespace UpdateWrapper.Tests
         public void StartsTheInstallOfTheDownloadedPackage()
         {
             Assert.Equal(0, mHost.mRunExitCode);
-            string msiexec = mHost.Read("tmp/msiexec.log");
+            string msiexec = mHost.mRunMsiexec;
             Assert.Contains("msiexec [/i] [" + mHost.mDir + "/tmp\\driveclient-1.2.3-en-us.msi] [/qn]", msiexec);
             foreach (string property in new string[] { "APIUSER=alice", "APIKEY=S3cretKey", "DATACENTER=DFW", "IDENTITYURL=https://identity.example", "APIVERSION=2" })
             {
                 Assert.Contains("[" + property + "]", msiexec);
             }
-            string log = File.ReadAllText(Directory.GetFiles(mHost.mDir, "tmp\\wrapper*.log")[0]);
-            Assert.Contains("APIKEY=\"S...y\"", log);
-            Assert.DoesNotContain("S3cretKey", log);
+            Assert.Contains("APIKEY=\"S...y\"", mHost.mRunLog);
+            Assert.DoesNotContain("S3cretKey", mHost.mRunLog);
         }
     }
 }
