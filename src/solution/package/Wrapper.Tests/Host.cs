@@ -2,38 +2,28 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using Microsoft.Win32;
-using Xunit;
 
 namespace UpdateWrapper.Tests
 {
-    // The stand-in Windows host of stubs/start, in one temporary folder. The fixture makes it with one update
-    // run of the built program (job 1), then points this process's registry, event log, TMP, trust store
-    // and PATH at the same folder.
+    // The stand-in Windows host of stubs/start in one temporary folder, made by one update run of the built
+    // program (job 1, with /f=1 over saved data files); then this process's registry, event log, TMP, trust
+    // store and PATH point at the same folder.
     public class Host : IDisposable
     {
-        public const string SettingsKey = @"SOFTWARE\Gallerel\Driveclient";
-        public const string RunArgs = "/f=1 /username=alice /apikey=S3cretKey /datacenter=DFW /identity=https://identity.example /apiversion=2";
-        public string mDir;
-        public string mStubs;
+        public string mDir = Path.Combine(Path.GetTempPath(), "wrapper-tests-" + Guid.NewGuid().ToString("N"));
+        public string mStubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../../../stubs"));
         public int mRunExitCode;
         public string mRunLog;
         public string mRunMsiexec;
 
         public Host()
         {
-            mStubs = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(mStubs, "stubs")))
-            {
-                mStubs = Path.GetDirectoryName(mStubs);
-            }
-            mStubs = Path.Combine(mStubs, "stubs");
-            mDir = NewDir();
             Directory.CreateDirectory(mDir + "/data");
             foreach (string filename in new string[] { "bootstrap.json", "log4cxx.xml", "public-key.pem" })
             {
-                File.WriteAllText(mDir + "/data/" + filename, "old " + filename);
+                File.WriteAllText(mDir + "/data/" + filename, "old");
             }
-            mRunExitCode = Start(mDir, RunArgs);
+            mRunExitCode = Start(mDir, "/f=1 /username=alice /apikey=S3cretKey /datacenter=DFW /identity=https://identity.example /apiversion=2");
             mRunLog = File.ReadAllText(Directory.GetFiles(mDir, "tmp\\wrapper*.log")[0]);
             mRunMsiexec = Read("tmp/msiexec.log");
 
@@ -42,11 +32,6 @@ namespace UpdateWrapper.Tests
             Environment.SetEnvironmentVariable("TMP", mDir + "/tmp");
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", mDir + "/config");
             Environment.SetEnvironmentVariable("PATH", mStubs + ":" + Environment.GetEnvironmentVariable("PATH"));
-        }
-
-        public static string NewDir()
-        {
-            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "wrapper-tests-" + Guid.NewGuid().ToString("N"))).FullName;
         }
 
         // Runs stubs/start on the host folder hostDir; returns the program's exit code.
@@ -67,7 +52,7 @@ namespace UpdateWrapper.Tests
 
         public static void Set(string name, object value)
         {
-            using (RegistryKey rkSettings = Registry.LocalMachine.CreateSubKey(SettingsKey))
+            using (RegistryKey rkSettings = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Gallerel\Driveclient"))
             {
                 rkSettings.SetValue(name, value);
             }
@@ -82,10 +67,5 @@ namespace UpdateWrapper.Tests
         {
             Directory.Delete(mDir, true);
         }
-    }
-
-    [CollectionDefinition("host")]
-    public class HostCollection : ICollectionFixture<Host>
-    {
     }
 }
