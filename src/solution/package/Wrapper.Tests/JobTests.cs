@@ -26,6 +26,11 @@ namespace UpdateWrapper.Tests
         {
             int before = mHost.Read("tmp/msiexec.log").Length;
             action();
+            // StartInstallation does not wait for msiexec: give the stand-in up to 5 s to log its call.
+            for (int i = 0; i < 50 && mHost.Read("tmp/msiexec.log").Length == before; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
             return mHost.Read("tmp/msiexec.log").Substring(before);
         }
 
