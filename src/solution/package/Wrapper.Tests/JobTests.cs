@@ -164,7 +164,7 @@ namespace UpdateWrapper.Tests
         public void InstallPropertiesTakeTheirPrecedenceAndQuotes()
         {
             WrapperUpdate wrapper = new WrapperUpdate();
-            wrapper.StartInstallation(false, mPackage, "al\"ice", "", "", "", "", "");
+            MsiexecCalls(() => wrapper.StartInstallation(false, mPackage, "al\"ice", "", "", "", "", ""));
             Assert.Contains("/l*v \"" + mPackage + ".log\" APIHOSTNAME=\"https://api.settings\" DEBUGHIGH=true APIUSER=\"al\"\"ice\"", File.ReadAllText(Logger.mLogFile));
 
             Host.Set("Debug", 0);
