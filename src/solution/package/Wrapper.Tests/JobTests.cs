@@ -70,6 +70,10 @@ namespace UpdateWrapper.Tests
             WrapperUpdate wrapper = new WrapperUpdate();
             Assert.True(wrapper.VerifySignature(mPackage));
             Assert.False(wrapper.VerifySignature(typeof(WrapperUpdate).Assembly.Location));
+            byte[] altered = File.ReadAllBytes(mPackage);
+            altered[altered.Length / 2] ^= 1;
+            File.WriteAllBytes(mHost.mDir + "/altered.msi", altered);
+            Assert.False(wrapper.VerifySignature(mHost.mDir + "/altered.msi"));
             wrapper.mCertStrings.RemoveAt(0);
             Assert.False(wrapper.VerifySignature(mPackage));
 

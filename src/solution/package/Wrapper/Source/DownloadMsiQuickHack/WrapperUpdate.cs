@@ -3,6 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using Microsoft.Win32;
 namespace UpdateWrapper
 {
@@ -450,7 +451,7 @@ namespace UpdateWrapper
                 {
                     if (certStrings.Matches(serial, issuer, company))
                     {
-                        return cert2.Verify();
+                        return cert2.Verify() && SignatureMatchesContent(msiFileName);
                     }
                 }
 
@@ -464,6 +465,65 @@ namespace UpdateWrapper
                 mLog.Exception("could not extract cert from file: " + msiFileName + " (" + se + ")");
             }
             return false;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public int cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice;
+            public int fdwRevocationChecks;
+            public int dwUnionChoice;
+            public IntPtr pFile;
+            public int dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+        }
+
+        [DllImport("wintrust.dll")]
+        private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid pgActionID, ref WinTrustData pWVTData);
+
+        //  CreateFromSignedFile only reads the signer's certificate: this checks the file's signature over its content.
+        //  Windows answers through WinVerifyTrust; Mono has no wintrust.dll, so its own Authenticode reader answers there.
+        private static bool SignatureMatchesContent(string fileName)
+        {
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                Type authenticode = Type.GetType("Mono.Security.Authenticode.AuthenticodeDeformatter, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+                return 0 == (int)authenticode.GetProperty("Reason").GetValue(Activator.CreateInstance(authenticode, fileName), null);
+            }
+            WinTrustFileInfo fileInfo = new WinTrustFileInfo();
+            fileInfo.cbStruct = Marshal.SizeOf(typeof(WinTrustFileInfo));
+            fileInfo.pcwszFilePath = fileName;
+            WinTrustData trustData = new WinTrustData();
+            trustData.cbStruct = Marshal.SizeOf(typeof(WinTrustData));
+            trustData.dwUIChoice = 2;       //  WTD_UI_NONE
+            trustData.dwUnionChoice = 1;    //  WTD_CHOICE_FILE
+            trustData.pFile = Marshal.AllocHGlobal(fileInfo.cbStruct);
+            Marshal.StructureToPtr(fileInfo, trustData.pFile, false);
+            try
+            {
+                Guid genericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+                return 0 == WinVerifyTrust(IntPtr.Zero, ref genericVerifyV2, ref trustData);
+            }
+            finally
+            {
+                Marshal.DestroyStructure(trustData.pFile, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(trustData.pFile);
+            }
         }
 
         public bool DownloadMsi(string msiFileName, string updateUrl, ref string msiFilePath)
