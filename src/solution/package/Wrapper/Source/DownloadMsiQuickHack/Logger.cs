@@ -46,9 +46,7 @@ namespace UpdateWrapper
         {
             foreach (KeyValuePair<string, string> entry in mScrub)
             {
-                string key = entry.Key;
-                string value = entry.Value;
-                message = message.Replace(key, value);
+                message = message.Replace(entry.Key, entry.Value);
             }
             EventLog.WriteEntry(mApp, message + Environment.StackTrace);
             TmpLog(message);

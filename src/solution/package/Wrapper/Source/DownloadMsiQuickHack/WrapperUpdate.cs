@@ -429,7 +429,7 @@ namespace UpdateWrapper
                 X509Certificate cert = X509Certificate.CreateFromSignedFile(msiFileName);
                 X509Certificate2 cert2 = new X509Certificate2(cert);
                 mLog.Info("Not before: " + cert2.NotBefore.ToString() + " Not after: " + cert2.NotAfter.ToString());
-                mLog.Info("Serial: " + cert2.SerialNumber.ToString() + " Issuer: " + cert2.Issuer.ToString() + " Company: " + cert2.Subject.ToString());
+                mLog.Info("Serial: " + cert2.SerialNumber + " Issuer: " + cert2.Issuer + " Company: " + cert2.Subject);
                 if (System.DateTime.Now > cert2.NotAfter)
                 {
                     mLog.Error("cert has expired: " + cert2.NotAfter.ToString());
