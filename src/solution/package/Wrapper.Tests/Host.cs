@@ -6,7 +6,7 @@ using Microsoft.Win32;
 namespace UpdateWrapper.Tests
 {
     // The stand-in Windows host of stubs/start in one temporary folder, made by one update run of the built
-    // program (job 1, with /f=1 over saved data files); then this process's registry, event log, TMP, trust
+    // program (with /f=1 over saved data files); then this process's registry, event log, TMP, trust
     // store and PATH point at the same folder.
     public class Host : IDisposable
     {

@@ -6,13 +6,13 @@ using Xunit;
 
 namespace UpdateWrapper.Tests
 {
-    public class JobTests : IClassFixture<Host>
+    public class WrapperUpdateTests : IClassFixture<Host>
     {
         private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
         private readonly Host mHost;
         private readonly string mPackage;
 
-        public JobTests(Host host)
+        public WrapperUpdateTests(Host host)
         {
             mHost = host;
             mPackage = mHost.mDir + "/site/x64/driveclient-1.2.3-en-us.msi";
